@@ -26,7 +26,7 @@ namespace ElbeVel {
       using (var ms = new MemoryStream()) { comp.CopyTo(ms); raw = ms.ToArray(); }
       var outList = new List<ShirtData>();
       using (var r = new BinaryReader(new MemoryStream(raw))) {
-        string magic = Encoding.ASCII.GetString(r.ReadBytes(5));
+        string magic = Encoding.ASCII.GetString(r.ReadBytes(9));
         if (magic != "BELROVIK1") throw new InvalidDataException("bad magic " + magic);
         int n = r.ReadInt32();
         for (int i = 0; i < n; i++) {
