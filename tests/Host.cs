@@ -57,6 +57,16 @@ namespace ElbeVel.Tests
             return model.GetComponentInChildren<BelrovikShirtBinder>().GetComponent<SkinnedMeshRenderer>();
         }
 
+        internal static readonly string[] ShirtBones = { "stomach", "chest", "upper_arm.l", "upper_arm.r" };
+
+        /// <summary>the shirt hangs on the chest of this spawned model and is bound to this model's bones</summary>
+        internal static void AssertOnItsOwnChest(Transform model, SkinnedMeshRenderer shirt)
+        {
+            Assert.Same(Bone(model, "chest"), shirt.transform.parent);
+            Assert.Equal(ShirtBones, shirt.bones.Select(b => b.name));
+            Assert.All(shirt.bones, b => Assert.Same(model.root, b.root));
+        }
+
         internal static SkinnedMeshRenderer IfkShirt(Transform model) { return model.GetComponentInChildren<IfkShirtLink>().GetComponent<SkinnedMeshRenderer>(); }
     }
 }

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using RoR2;
 using RoR2.ContentManagement;
 using UnityEngine;
@@ -10,8 +9,6 @@ namespace ElbeVel.Tests
     /// <summary>one test for each job of ../shared/JOBS.md</summary>
     public class JobTests
     {
-        static readonly string[] ShirtBones = { "stomach", "chest", "upper_arm.l", "upper_arm.r" };
-
         [Fact]
         public void J1_Load_reads_both_data_sets_and_binds_the_config()
         {
@@ -48,9 +45,7 @@ namespace ElbeVel.Tests
         {
             var model = Host.Spawn("CommandoBody");
             var shirt = Host.WearBelrovik(model);
-            Assert.Same(Host.Bone(model, "chest"), shirt.transform.parent);
-            Assert.Equal(ShirtBones, shirt.bones.Select(b => b.name));
-            Assert.All(shirt.bones, b => Assert.Same(model.root, b.root));
+            Host.AssertOnItsOwnChest(model, shirt);
             Assert.Same(Host.Bone(model, "chest"), shirt.rootBone);
             Assert.False(Host.Bone(model, "Vest").gameObject.activeSelf);
         }
@@ -60,9 +55,7 @@ namespace ElbeVel.Tests
         {
             var model = Host.Spawn("TitanBody");
             var shirt = Host.IfkShirt(model);
-            Assert.Same(Host.Bone(model, "chest"), shirt.transform.parent);
-            Assert.Equal(ShirtBones, shirt.bones.Select(b => b.name));
-            Assert.All(shirt.bones, b => Assert.Same(model.root, b.root));
+            Host.AssertOnItsOwnChest(model, shirt);
             var infos = model.GetComponent<CharacterModel>().baseRendererInfos;
             Assert.Equal(2, infos.Length);
             Assert.Same(shirt, infos[1].renderer);

@@ -114,7 +114,7 @@ namespace ElbeVel.Tests
             shirt.transform.SetParent(Host.Bone(model, "chest"), false);
             var smr = shirt.AddComponent<SkinnedMeshRenderer>();
             shirt.AddComponent<BelrovikShirtBinder>();
-            Assert.Equal(new[] { "stomach", "chest", "upper_arm.l", "upper_arm.r" }, smr.bones.Select(b => b.name));
+            Assert.Equal(Host.ShirtBones, smr.bones.Select(b => b.name));
             Assert.Same(Host.Bone(model, "chest"), smr.rootBone);
         }
 
