@@ -79,7 +79,8 @@ namespace BepInEx.Configuration
         /// <summary>the value the file holds for the key, else the default, which is then written to the file</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            if (entries.TryGetValue(section + "." + key, out var bound)) return (ConfigEntry<T>)bound;
+            var id = section + "." + key;
+            if (entries.TryGetValue(id, out var bound)) return (ConfigEntry<T>)bound;
             var entry = new ConfigEntry<T> { Value = defaultValue };
             bool found = false;
             string current = null;
@@ -99,7 +100,7 @@ namespace BepInEx.Configuration
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.AppendAllText(path, $"[{section}]\n\n## {description}\n# Setting type: {typeof(T).Name}\n# Default value: {defaultValue}\n{key} = {defaultValue}\n\n");
             }
-            entries[section + "." + key] = entry;
+            entries[id] = entry;
             return entry;
         }
     }
