@@ -200,8 +200,8 @@ namespace ElbeVel
             var bodyPrefab = BodyCatalog.FindBodyPrefab(d.bodyName);
             if (!bodyPrefab) { Log.LogInfo(d.bodyName + " not found (DLC content not present?) - skipping."); return false; }
 
-            var model = bodyPrefab.GetComponent<ModelLocator>();
-            var modelTransform = model ? model.modelTransform : null;
+            var modelLocator = bodyPrefab.GetComponent<ModelLocator>();
+            var modelTransform = modelLocator ? modelLocator.modelTransform : null;
             var skinController = modelTransform ? modelTransform.GetComponent<ModelSkinController>() : null;
             if (!skinController || skinController.skins == null || skinController.skins.Length == 0)
             {
@@ -220,17 +220,17 @@ namespace ElbeVel
             Array.Resize(ref skinsBody, skinsBody.Length + 1);
             skinsBody[skinsBody.Length - 1] = skin;
             skinController.skins = skinsBody;
-            int skinIndex = skinsBody.Length - 1;   // index we selected the skin def at
+            int skinIndex = skinsBody.Length - 1;   // index the skin was appended at
 
             if (ContentManager.survivorDefs != null)
             {
                 foreach (var sd in ContentManager.survivorDefs)
                 {
                     if (!sd || sd.bodyPrefab != bodyPrefab || !sd.displayPrefab) continue;
-                    var mdc = sd.displayPrefab.GetComponentInChildren<ModelSkinController>(true);
-                    if (!mdc || mdc == skinController) continue;
+                    var displaySkinController = sd.displayPrefab.GetComponentInChildren<ModelSkinController>(true);
+                    if (!displaySkinController || displaySkinController == skinController) continue;
 
-                    var skins = new List<SkinDef>(mdc.skins ?? new SkinDef[0]);
+                    var skins = new List<SkinDef>(displaySkinController.skins ?? new SkinDef[0]);
                     if (skins.Contains(skin)) continue;
 
                     // the display model's default skin (usually the same SkinDef as the body's),
@@ -239,12 +239,12 @@ namespace ElbeVel
                     var displayCopy = skin;   // last resort: reuse the body skin
                     if (displayDefault != defaultSkin)
                     {
-                        var made = CreateSkinDef(d, displayDefault, mdc.transform, shirtPrefab, "Display");
+                        var made = CreateSkinDef(d, displayDefault, displaySkinController.transform, shirtPrefab, "Display");
                         if (made) displayCopy = made;
                     }
                     while (skins.Count < skinIndex) skins.Add(displayDefault);
                     if (skins.Count == skinIndex) skins.Add(displayCopy); else skins.Insert(skinIndex, displayCopy);
-                    mdc.skins = skins.ToArray();
+                    displaySkinController.skins = skins.ToArray();
                 }
             }
             Log.LogInfo("Added BELROVIK skin to " + d.bodyName + " (skin #" + (skinIndex + 1) + ").");
@@ -370,7 +370,7 @@ namespace ElbeVel
             var model = body.modelLocator ? body.modelLocator.modelTransform : null;
             if (!model || model.GetComponentInChildren<IfkShirtLink>(true)) return;   // no model / already dressed
 
-            // resolve the buffer's own bones against THIS model's skeleton - path by path
+            // resolve the shirt's own bones against THIS model's skeleton - path by path
             var bones = new Transform[d.bonePaths.Length];
             int missing = 0;
             for (int i = 0; i < bones.Length; i++)
@@ -544,7 +544,7 @@ namespace ElbeVel
         {
             if (!characterModel || !smr) return;
             var infos = characterModel.baseRendererInfos ?? new CharacterModel.RendererInfo[0];
-            foreach (var i in infos) if (i.renderer == smr) return;
+            foreach (var info in infos) if (info.renderer == smr) return;
             var newInfos = new CharacterModel.RendererInfo[infos.Length + 1];
             Array.Copy(infos, newInfos, infos.Length);
             newInfos[infos.Length] = new CharacterModel.RendererInfo
