@@ -180,7 +180,7 @@ namespace ElbeVel
             SetTex(mat, "_NormalTex", null);
             SetFloat(mat, "_EmPower", 0f);
             SetColor(mat, "_EmColor", Color.black);
-            SetFloat(mat, "_Cull", 0);
+            SetFloat(mat, "_Cull", (float)CullMode.Off);
             SetFloat(mat, "_LimbRemovalOn", 0f);
             mat.DisableKeyword("LIMBREMOVAL");
             SetFloat(mat, "_SpecularStrength", 0.12f);
@@ -290,8 +290,8 @@ namespace ElbeVel
             skin.rootObject = skeletonRoot;
             skin.unlockableDef = null;   // available from the start
             skin.skinDefParams = skinDefParams;
-            skin.skinDefParamsAddress = new UnityEngine.AddressableAssets.AssetReferenceT<SkinDefParams>("");
-            skin.optimizedSkinDefParamsAddress = new UnityEngine.AddressableAssets.AssetReferenceT<SkinDefParams>("");
+            skin.skinDefParamsAddress = new AssetReferenceT<SkinDefParams>("");
+            skin.optimizedSkinDefParamsAddress = new AssetReferenceT<SkinDefParams>("");
             return skin;
         }
 

@@ -341,4 +341,5 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On }
+    public enum CullMode { Off }
 }
