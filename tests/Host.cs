@@ -21,7 +21,7 @@ namespace ElbeVel.Tests
         {
             Console.SetOut(Log);
             Paths.GameRootPath = Directory.CreateTempSubdirectory("elbevel").FullName;
-            var png = Path.Combine(PluginFolder, "belrovik_shirt.png");   // J6: a PNG placed next to ElbeVel.dll
+            var png = Path.Combine(PluginFolder, "belrovik_shirt.png");   // a PNG placed next to ElbeVel.dll
             File.WriteAllBytes(png, Resource("ifk_shirt.png"));
             try
             {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ElbeVel.Tests
 {
-    /// <summary>the rules the jobs rest on</summary>
+    /// <summary>the rules those rest on</summary>
     public class RuleTests
     {
         static byte[] Gzip(byte[] raw)

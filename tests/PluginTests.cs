@@ -6,11 +6,11 @@ using Xunit;
 
 namespace ElbeVel.Tests
 {
-    /// <summary>one test for each job of ../shared/JOBS.md</summary>
-    public class JobTests
+    /// <summary>one test for each thing the plug-in does</summary>
+    public class PluginTests
     {
         [Fact]
-        public void J1_Load_reads_both_data_sets_and_binds_the_config()
+        public void Load_reads_both_data_sets_and_binds_the_config()
         {
             Assert.Contains("Loaded 13 BELROVIK shirt meshes.", Host.Log.ToString());
             Assert.Contains("Loaded 3 IFK boss shirt meshes.", Host.Log.ToString());
@@ -20,7 +20,7 @@ namespace ElbeVel.Tests
         }
 
         [Fact]
-        public void J2_Survivor_skins_go_on_the_body_and_at_the_same_index_on_the_display_model()
+        public void Survivor_skins_go_on_the_body_and_at_the_same_index_on_the_display_model()
         {
             var skin = Host.Prefab("CommandoBody").GetComponent<ModelSkinController>().skins[1];
             Assert.Equal("BELROVIK", skin.nameToken);
@@ -41,7 +41,7 @@ namespace ElbeVel.Tests
         }
 
         [Fact]
-        public void J3_The_applied_skin_binds_the_shirt_to_the_spawned_models_own_bones()
+        public void The_applied_skin_binds_the_shirt_to_the_spawned_models_own_bones()
         {
             var model = Host.Spawn("CommandoBody");
             var shirt = Host.WearBelrovik(model);
@@ -51,7 +51,7 @@ namespace ElbeVel.Tests
         }
 
         [Fact]
-        public void J4_A_spawned_boss_wears_the_IFK_shirt_on_its_own_bones()
+        public void A_spawned_boss_wears_the_IFK_shirt_on_its_own_bones()
         {
             var model = Host.Spawn("TitanBody");
             var shirt = Host.IfkShirt(model);
@@ -62,7 +62,7 @@ namespace ElbeVel.Tests
         }
 
         [Fact]
-        public void J5_IFKShirts_false_leaves_bosses_spawned_after_it_bare()
+        public void IFKShirts_false_leaves_bosses_spawned_after_it_bare()
         {
             var entry = Host.Plugin.Config.Bind("Bosses", "IFKShirts", true, "");
             entry.Value = false;
@@ -71,7 +71,7 @@ namespace ElbeVel.Tests
         }
 
         [Fact]
-        public void J6_A_PNG_next_to_the_dll_replaces_the_embedded_texture()
+        public void A_PNG_next_to_the_dll_replaces_the_embedded_texture()
         {
             Assert.Contains("Using texture from " + Path.Combine(Host.PluginFolder, "belrovik_shirt.png"), Host.Log.ToString());
             var shirt = Host.WearBelrovik(Host.Spawn("CommandoBody"));
@@ -79,7 +79,7 @@ namespace ElbeVel.Tests
         }
 
         [Fact]
-        public void J7_LoadAll_and_BuildMesh_read_the_packaged_shirts_and_Find_takes_their_paths()
+        public void LoadAll_and_BuildMesh_read_the_packaged_shirts_and_Find_takes_their_paths()
         {
             var shirts = ShirtData.LoadAll(Host.Resource("elbevel.bin"));
             Assert.Equal(13, shirts.Count);
