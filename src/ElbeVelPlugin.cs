@@ -148,7 +148,7 @@ namespace ElbeVel
             icon = Sprite.Create(iconTex, new Rect(0, 0, iconTex.width, iconTex.height), new Vector2(0.5f, 0.5f));
             icon.name = "texBelrovikSkinIcon";
 
-            // shirt material("matCommandoDualies"), with the BELROVIK texture on it
+            // shirt material: a copy of the game's "matCommandoDualies", with the BELROVIK texture on it
             shirtMaterial = MakeShirtMaterial(shirtTex, "matBelrovikShirt");
 
             // inactive holder for the shirt template prefabs built per body
